@@ -1,0 +1,7 @@
+namespace AutoUpdate
+{
+    /// <summary>
+    /// Parameterless notification used by the update tasks.
+    /// </summary>
+    internal delegate void AutoUpdateEvent();
+}

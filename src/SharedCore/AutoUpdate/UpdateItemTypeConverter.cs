@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+
+namespace SharedCore.AutoUpdate
+{
+    /// <summary>
+    /// Offers only the description text of each role in a drop-down list, in enum order.
+    /// </summary>
+    public class UpdateItemTypeConverter : StringConverter
+    {
+        public override Boolean GetStandardValuesSupported(ITypeDescriptorContext context)
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// Exclusive, so the property grid allows no free-typed value.
+        /// </summary>
+        public override Boolean GetStandardValuesExclusive(ITypeDescriptorContext context)
+        {
+            return true;
+        }
+
+        public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
+        {
+            StandardValuesCollection svc=null;
+
+            List<string> lst = new List<string>();
+            
+            foreach (UpdateItemTypes types in Enum.GetValues(typeof(UpdateItemTypes)))
+            {
+                // These strings must map back to UpdateItemTypes when a choice is applied.
+                lst.Add(EnumExtensions.ToDescription(types));
+            }
+            svc = new StandardValuesCollection(lst.ToArray());
+
+            return svc;
+        }
+    }
+}
