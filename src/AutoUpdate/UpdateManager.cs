@@ -260,6 +260,7 @@ namespace AutoUpdate
 
                 SetStatus("Download: " + _Files[i].Filename);
                 OnStatusChanged();
+                EnsureDirectoryExists(sLocalPath);
 
                 if (DownloadFile(sRemoteFile, sLocalFile) == true)
                 {
@@ -375,7 +376,7 @@ namespace AutoUpdate
                 if (sExt == ".exe")
                 {
                     if (item.Filetype == UpdateItemTypes.Dependant ||
-                        item.Filetype == UpdateItemTypes.Top)
+                        item.Filetype == UpdateItemTypes.PrimaryExe)
                     {
                         WaitForProcess(item.Filename);
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace SharedCore.AutoUpdate
 {
@@ -30,12 +31,24 @@ namespace SharedCore.AutoUpdate
             
             foreach (UpdateItemTypes types in Enum.GetValues(typeof(UpdateItemTypes)))
             {
-                // These strings must map back to UpdateItemTypes when a choice is applied.
+                // These strings map back to UpdateItemTypes in ConvertFrom when a choice is applied.
                 lst.Add(EnumExtensions.ToDescription(types));
             }
             svc = new StandardValuesCollection(lst.ToArray());
 
             return svc;
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            foreach (UpdateItemTypes types in Enum.GetValues(typeof(UpdateItemTypes)))
+            {
+                if (EnumExtensions.ToDescription(types).Equals(value))
+                {
+                    return types;
+                }
+            }
+            return base.ConvertFrom(context, culture, value);
         }
     }
 }
