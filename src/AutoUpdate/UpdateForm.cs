@@ -62,7 +62,7 @@ namespace AutoUpdate
 
         private void ShowStatus()
         {
-            _lblStatus.Text = _Manager.Status;
+            _lblStatus.Text = _Manager.InError ? _Manager.Error : _Manager.Status;
             _Progress.Value = _Manager.PercentComplete;
         }
 

@@ -354,9 +354,11 @@ namespace AutoUpdate
 
             try
             {
-                WebClient client = new WebClient();
-                Uri uri = new Uri(sSource);
-                client.DownloadFile(uri, sDest);
+                using (WebClient client = new WebClient())
+                {
+                    Uri uri = new Uri(sSource);
+                    client.DownloadFile(uri, sDest);
+                }
             }
             catch (Exception e)
             {
@@ -394,13 +396,16 @@ namespace AutoUpdate
             while (InError == false && bRunning != false)
             {
                 bRunning = false;
-                ManagementClass servicesClass = new ManagementClass("Win32_Process");
-                foreach (ManagementObject instance in servicesClass.GetInstances())
+                using (ManagementClass servicesClass = new ManagementClass("Win32_Process"))
+                using (ManagementObjectCollection instances = servicesClass.GetInstances())
                 {
-                    String name = (String)instance["Name"];
-                    if (name.ToLower() == sName)
+                    foreach (ManagementObject instance in instances)
                     {
-                        bRunning = true;
+                        String name = (String)instance["Name"];
+                        if (name.ToLower() == sName)
+                        {
+                            bRunning = true;
+                        }
                     }
                 }
 
@@ -424,24 +429,33 @@ namespace AutoUpdate
 
                 SetStatus("Copying: " + _Files[i].Filename);
                 OnStatusChanged();
-                EnsureDirectoryExists(System.IO.Path.GetDirectoryName(sDestFile));
-                if (File.Exists(sLocalFile) && File.Exists(sDestFile))
+                try
                 {
-                    File.SetAttributes(sDestFile, FileAttributes.Normal);
-                    File.Delete(sDestFile);
-                    if (File.Exists(sDestFile))
+                    EnsureDirectoryExists(System.IO.Path.GetDirectoryName(sDestFile));
+                    if (File.Exists(sLocalFile) && File.Exists(sDestFile))
                     {
-                        Error = "Failed to remove file: " + sDestFile;
-                        SetError(true);
+                        File.SetAttributes(sDestFile, FileAttributes.Normal);
+                        File.Delete(sDestFile);
+                        if (File.Exists(sDestFile))
+                        {
+                            Error = "Failed to remove file: " + sDestFile;
+                            SetError(true);
+                        }
+                    }
+
+                    if (!File.Exists(sDestFile))
+                    {
+                        if (File.Exists(sLocalFile))
+                        {
+                            File.Copy(sLocalFile, sDestFile);
+                        }
                     }
                 }
-
-                if (!File.Exists(sDestFile))
+                catch (Exception e)
                 {
-                    if (File.Exists(sLocalFile))
-                    {
-                        File.Copy(sLocalFile, sDestFile);
-                    }
+                    System.Console.WriteLine(e.Message);
+                    Error = "Failed to update file: " + sDestFile;
+                    SetError(true);
                 }
 
                 if (!File.Exists(sDestFile))

@@ -7,15 +7,19 @@ using System.IO;
 
 namespace System.Management
 {
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         public ManagementClass(string sPath)
         {
         }
 
-        public List<ManagementObject> GetInstances()
+        public void Dispose()
         {
-            List<ManagementObject> instances = new List<ManagementObject>();
+        }
+
+        public ManagementObjectCollection GetInstances()
+        {
+            ManagementObjectCollection instances = new ManagementObjectCollection();
             foreach (Process process in Process.GetProcesses())
             {
                 try
@@ -43,6 +47,13 @@ namespace System.Management
                 }
             }
             return process.ProcessName;
+        }
+    }
+
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
         }
     }
 

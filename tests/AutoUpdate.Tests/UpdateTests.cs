@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace AutoUpdate.Tests
@@ -35,8 +36,7 @@ namespace AutoUpdate.Tests
                 Packages.Entry("Dependant", sSame, "", Path.Combine(sDir, "source")) +
                 "</Packages>");
 
-            Process update = Process.Start(new ProcessStartInfo("mono",
-                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdate.exe") + "\" \"" + sVersions + "\" \"" + sApp + "\" 1.2.0.0") { UseShellExecute = false });
+            Process update = StartUpdate(sVersions, sApp);
             bool bExited = update.WaitForExit(60000);
             if (!bExited)
             {
@@ -54,6 +54,38 @@ namespace AutoUpdate.Tests
                 Thread.Sleep(100);
             }
             Assert.True(File.Exists(sMarker), "the app was not started again");
+        }
+
+        [Fact]
+        public void ProtectedDestinationIsReportedAndTheWindowStays()
+        {
+            string sDir = Packages.NewFolder();
+            string sApp = WriteScript(Path.Combine(sDir, "app", "App.exe"), "echo old");
+            string sProtected = Packages.WriteFile(Path.Combine(sDir, "app", "Plugin.dll"), "old");
+            string sVersions = Packages.WriteVersions(sDir, "<Packages Version=\"1.2.0.0\">" +
+                Packages.Entry("Dependant", Packages.WriteFile(Path.Combine(sDir, "source", "Plugin.dll"), "new"), "", Path.Combine(sDir, "source")) +
+                "</Packages>");
+
+            Process.Start("chattr", "+i \"" + sProtected + "\"").WaitForExit();
+            Process update = StartUpdate(sVersions, sApp);
+            Task<string> error = update.StandardOutput.ReadLineAsync();
+            bool bReported = error.Wait(60000) && error.Result != null;
+            bool bRunning = !update.HasExited;
+            if (bRunning)
+            {
+                update.Kill();
+            }
+            Process.Start("chattr", "-i \"" + sProtected + "\"").WaitForExit();
+
+            Assert.True(bReported, "no error was reported");
+            Assert.True(bRunning, "the updater ended instead of showing the error");
+            Assert.Equal("old", File.ReadAllText(sProtected));
+        }
+
+        private static Process StartUpdate(string sVersions, string sApp)
+        {
+            return Process.Start(new ProcessStartInfo("mono",
+                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdate.exe") + "\" \"" + sVersions + "\" \"" + sApp + "\" 1.2.0.0") { UseShellExecute = false, RedirectStandardOutput = true });
         }
 
         private static string WriteScript(string sPath, string sCommand)

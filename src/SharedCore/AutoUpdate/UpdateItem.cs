@@ -249,18 +249,18 @@ namespace SharedCore.AutoUpdate
         }
 
         /// <summary>
-        /// Values are appended without XML escaping; CurrentVersion and Hash are written here
-        /// though the serializer ignores them.
+        /// File name and paths are XML-escaped; CurrentVersion and Hash are written here though
+        /// the serializer ignores them.
         /// </summary>
         public string CreateXMLEntry(string sType)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("<").Append(sType).Append(">");
-            sb.Append("<Filename>").Append(_sFilename).Append(@"</Filename>");
+            sb.Append("<Filename>").Append(SecurityElement.Escape(_sFilename)).Append(@"</Filename>");
             sb.Append("<Version>").Append(_sCurrentVersion).Append(@"</Version>");
             sb.Append("<Hash>").Append(_sHash).Append(@"</Hash>");
-            sb.Append("<InstallLocation>").Append(_sInstallLocation).Append(@"</InstallLocation>");
-            sb.Append("<DownloadSource>").Append(_sDownloadSource).Append(@"</DownloadSource>");
+            sb.Append("<InstallLocation>").Append(SecurityElement.Escape(_sInstallLocation)).Append(@"</InstallLocation>");
+            sb.Append("<DownloadSource>").Append(SecurityElement.Escape(_sDownloadSource)).Append(@"</DownloadSource>");
 
             sb.Append(@"</").Append(sType).Append(">");
 
@@ -282,7 +282,7 @@ namespace SharedCore.AutoUpdate
                 {
                     if (rev.Name == "Filename")
                     {
-                        _sFilename = rev.InnerXml;
+                        _sFilename = rev.Value;
                     }
                     else if (rev.Name == "Version")
                     {
@@ -294,11 +294,11 @@ namespace SharedCore.AutoUpdate
                     }
                     else if (rev.Name == "InstallLocation")
                     {
-                        InstallLocation = rev.InnerXml;
+                        InstallLocation = rev.Value;
                     }
                     else if (rev.Name == "DownloadSource")
                     {
-                        _sDownloadSource = rev.InnerXml;
+                        _sDownloadSource = rev.Value;
                     }
                 } while (rev.MoveToNext());
 
