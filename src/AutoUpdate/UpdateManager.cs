@@ -396,8 +396,8 @@ namespace AutoUpdate
             while (InError == false && bRunning != false)
             {
                 bRunning = false;
-                using (ManagementClass servicesClass = new ManagementClass("Win32_Process"))
-                using (ManagementObjectCollection instances = servicesClass.GetInstances())
+                using (ManagementClass processClass = new ManagementClass("Win32_Process"))
+                using (ManagementObjectCollection instances = processClass.GetInstances())
                 {
                     foreach (ManagementObject instance in instances)
                     {
