@@ -113,9 +113,9 @@ namespace SharedCore.AutoUpdate
             {
                 try
                 {
-                    byte[] binHash = File.ReadAllBytes(Path.Combine(LocalSource, Filename));
+                    byte[] binFile = File.ReadAllBytes(Path.Combine(LocalSource, Filename));
                     SHA1 sha1 = new SHA1CryptoServiceProvider();
-                    _nHash = sha1.ComputeHash(binHash);
+                    _nHash = sha1.ComputeHash(binFile);
 
                     _sHash = "";
                     // Each byte is written with "X", which drops leading zeros: 0x0A gives "A", so
@@ -320,14 +320,14 @@ namespace SharedCore.AutoUpdate
         {
             bool bResult = false;
             string srcPath = Path.Combine(_sLocalSource, _sFilename);
-            string tempLoc = Path.Combine(_sCopyDestination, _sInstallLocation);
-            string destPath = Path.Combine(tempLoc, _sFilename);
+            string destFolder = Path.Combine(_sCopyDestination, _sInstallLocation);
+            string destPath = Path.Combine(destFolder, _sFilename);
 
             try
             {
                 // Refuses targets that resolve outside CopyDestination, e.g. an InstallLocation
                 // containing "..".
-                if (!IsWithinFolder(_sCopyDestination, tempLoc) || !IsWithinFolder(_sCopyDestination, destPath))
+                if (!IsWithinFolder(_sCopyDestination, destFolder) || !IsWithinFolder(_sCopyDestination, destPath))
                 {
                     return false;
                 }
@@ -342,8 +342,8 @@ namespace SharedCore.AutoUpdate
                     
                     if(Directory.Exists(_sCopyDestination))
                     {
-                        if (!Directory.Exists(tempLoc))
-                            Directory.CreateDirectory(tempLoc);
+                        if (!Directory.Exists(destFolder))
+                            Directory.CreateDirectory(destFolder);
 
                         if (File.Exists(destPath))
                         {
