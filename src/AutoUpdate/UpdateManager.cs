@@ -356,8 +356,7 @@ namespace AutoUpdate
             {
                 using (WebClient client = new WebClient())
                 {
-                    Uri uri = new Uri(sSource);
-                    client.DownloadFile(uri, sDest);
+                    client.DownloadFile(new Uri(sSource), sDest);
                 }
             }
             catch (Exception e)

@@ -25,8 +25,6 @@ namespace SharedCore.AutoUpdate
 
         public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
         {
-            StandardValuesCollection svc=null;
-
             List<string> lst = new List<string>();
             
             foreach (UpdateItemTypes types in Enum.GetValues(typeof(UpdateItemTypes)))
@@ -34,9 +32,7 @@ namespace SharedCore.AutoUpdate
                 // These strings map back to UpdateItemTypes in ConvertFrom when a choice is applied.
                 lst.Add(EnumExtensions.ToDescription(types));
             }
-            svc = new StandardValuesCollection(lst.ToArray());
-
-            return svc;
+            return new StandardValuesCollection(lst.ToArray());
         }
 
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
